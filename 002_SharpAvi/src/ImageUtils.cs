@@ -6,7 +6,6 @@ using Windows.Storage;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Windows.Graphics.Imaging;
 using SharpAvi;
 using System.Collections.Generic;
 

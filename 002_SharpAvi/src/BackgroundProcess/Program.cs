@@ -14,7 +14,6 @@ using Windows.Foundation;
 using Windows.Foundation.Collections;
 using Newtonsoft.Json;
 using Windows.Storage;
-using Windows.System;
 using FileOrchestrator;
 using SharedClasses;
 using System.Windows.Forms;
@@ -274,7 +273,7 @@ private static async Task<AppServiceConnectionStatus> ConnectToApp()
                 {
                     Console.WriteLine("Start process: "+processName+" "+paths[0] +"  "+paths[1]);
                    var startInfo = new ProcessStartInfo(paths[0]);
-                   startInfo.ArgumentList.Add(paths[1]);
+                   startInfo.Arguments = "\"" + paths[1] + "\"";
                    started= System.Diagnostics.Process.Start(startInfo);
                 }else{
                     Console.WriteLine("Start process:  "+processName+" "+paths[0]);

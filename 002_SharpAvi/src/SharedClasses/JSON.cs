@@ -1,4 +1,3 @@
-using FilesOrchestrator.Core.Methods;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using System.Collections.Generic;

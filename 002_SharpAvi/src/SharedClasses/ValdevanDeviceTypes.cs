@@ -1,0 +1,8 @@
+namespace SharedClasses
+{
+    public enum ValdevanDeviceTypes
+    {
+        stethoscope,
+        pulse_oximeter
+    }
+}
