@@ -43,9 +43,12 @@ public static class ImageUtils
     /// 1920x1080 physical gives scale 1.5.
     /// </summary>
     public static void getScreenParams() {
-        IntPtr hdc = Graphics.FromHwnd(IntPtr.Zero).GetHdc();
+        using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero)) {
+        IntPtr hdc = screen.GetHdc();
         ImageUtils.LogicalSize = new Size(GetDeviceCaps(hdc,(int) ImageUtils.DeviceCap.HORZRES),GetDeviceCaps(hdc,(int) ImageUtils.DeviceCap.VERTRES));
         ImageUtils.PhysicalSize = new Size(GetDeviceCaps(hdc,(int) ImageUtils.DeviceCap.DESKTOPHORZRES),GetDeviceCaps(hdc,(int) ImageUtils.DeviceCap.DESKTOPVERTRES));
+        screen.ReleaseHdc(hdc);
+        }
         // Only heights are compared, so scale assumes the same factor on both axes; a zero logical
         // height would give an infinite or NaN scale.
         scale = (float)PhysicalSize.Height / (float)LogicalSize.Height;
@@ -108,8 +111,8 @@ public static class ImageUtils
             using(Graphics g = Graphics.FromImage(bit as Image))
                 {
                     try {
-                    // CaptureBlt includes layered windows in the capture.
-                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size((int)w, (int)h), CopyPixelOperation.SourceCopy | CopyPixelOperation.CaptureBlt);
+                    // SourceCopy alone: CopyFromScreen refuses SourceCopy | CaptureBlt, which is not one of its values.
+                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size((int)w, (int)h), CopyPixelOperation.SourceCopy);
                     g.Flush();
                 } catch {
                     string txt = "Screen locked";
@@ -299,7 +302,7 @@ public class Recorder : IDisposable
             using(Graphics g = Graphics.FromImage(bit as Image))
                 {
                     try {
-                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size((int)this.Width, (int)this.Height), CopyPixelOperation.SourceCopy | CopyPixelOperation.CaptureBlt);
+                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size((int)this.Width, (int)this.Height), CopyPixelOperation.SourceCopy);
                     g.Flush();
                     graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                     // Nearest neighbour is fine here because sizes match and the draw is a
@@ -341,7 +344,7 @@ public class Recorder : IDisposable
         {
             using(Graphics g = Graphics.FromImage(bit as Image))
                 {
-                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size((int)this.Width, (int)this.Height), CopyPixelOperation.SourceCopy | CopyPixelOperation.CaptureBlt);
+                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size((int)this.Width, (int)this.Height), CopyPixelOperation.SourceCopy);
                     g.Flush();
                     graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                     graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;

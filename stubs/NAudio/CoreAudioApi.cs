@@ -44,7 +44,11 @@ namespace NAudio.CoreAudioApi
     {
         internal static readonly object FileLock = new object();
 
-        internal static string FilePath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "audio-endpoints.json");
+        /// <summary>
+        /// Beside the executable; Mono keeps the backslashes of a path it was started by in the location.
+        /// </summary>
+        internal static string FilePath =>
+            Path.Combine(Path.GetDirectoryName(typeof(MMDeviceEnumerator).Assembly.Location.Replace('\\', '/')), "audio-endpoints.json");
 
         internal static List<MMDevice> Load()
         {
