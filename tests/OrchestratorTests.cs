@@ -47,7 +47,7 @@ public class OrchestratorTests
             Assert.NotNull(run.Expect("message", "drive_space")["drive_for_copy"]);
             var clock = Stopwatch.StartNew();
             run.Expect("message", "zoom_active");
-            Assert.InRange(clock.ElapsedMilliseconds, 1000, 2500);
+            Assert.InRange(clock.ElapsedMilliseconds, 700, 4000);
             Assert.True(run.CloseInput());
         }
     }

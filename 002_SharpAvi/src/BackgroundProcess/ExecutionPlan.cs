@@ -10,17 +10,11 @@ namespace BackgroundProcess {
     public class ExecutionPlan {
         private readonly CancellationTokenSource cancellation = new CancellationTokenSource();
 
-        public static ExecutionPlan Repeat(int milliseconds, Action action) {
-            var plan = new ExecutionPlan();
-            plan.Run(milliseconds, action, true);
-            return plan;
-        }
+        private ExecutionPlan(int milliseconds, Action action, bool repeat) { Run(milliseconds, action, repeat); }
 
-        public static ExecutionPlan Delay(int milliseconds, Action action) {
-            var plan = new ExecutionPlan();
-            plan.Run(milliseconds, action, false);
-            return plan;
-        }
+        public static ExecutionPlan Repeat(int milliseconds, Action action) => new ExecutionPlan(milliseconds, action, true);
+
+        public static ExecutionPlan Delay(int milliseconds, Action action) => new ExecutionPlan(milliseconds, action, false);
 
         private async void Run(int milliseconds, Action action, bool repeat) {
             try {
