@@ -93,7 +93,10 @@ public class OrchestratorTests
             Assert.True((bool)run.Expect("response", "success")["success"]);
 
             var source = Path.Combine(run.Outside, "ear.png");
-            WritePng(source);
+            WritePng(Path.Combine(run.DataHome, "ear.png"));
+            File.Move(Path.Combine(run.DataHome, "ear.png"), source);
+            Thread.Sleep(200);
+            Directory.CreateDirectory(Path.Combine(run.Outside, "photos"));
             var record = NextRecord(run);
             Assert.True((bool)record["success"] && (bool)record["needCopyFromSource"] && (bool)record["copySuccess"] && (bool)record["deleteAfterCopySuccess"]);
             var copy = (string)record["filePath"];
@@ -166,11 +169,11 @@ public class OrchestratorTests
             var notes = Path.Combine(run.Outside, "notes.txt");
             File.WriteAllText(notes, "notes");
 
-            run.Send(new { start_process = program + "#an argument#camera" });
+            run.Send(new { start_process = program + "#an argument#otoscope" });
             Assert.True(Programs.Eventually(() => File.Exists(program + ".log")));
             run.Send(new { start_process = program + "#otoscope" });
-            run.Expect(line => line == "Process stopped  camera");
             run.Expect(line => line == "Process stopped  otoscope");
+            Assert.True(File.Exists(notes));
             Assert.Equal(new[] { "1:an argument", "0:" }, File.ReadAllLines(program + ".log"));
             Assert.True(Programs.Eventually(() => !File.Exists(notes)));
             Assert.True(File.Exists(Path.Combine(run.Outside, "DEBUG_LOG.txt")));
@@ -206,6 +209,7 @@ public class OrchestratorTests
             run.Send(new { record_screen = movie });
             Assert.True((bool)run.Expect("response", "success")["success"]);
             Thread.Sleep(2000);
+            run.Send(new { stop_record_screen = "" });
             run.Send(new { stop_record_screen = "" });
             run.Send(new { record_screen = Path.Combine(run.Outside, "missing", "screen.avi") });
             Assert.False((bool)run.Expect("response", "success")["success"]);
@@ -261,6 +265,9 @@ public class OrchestratorTests
                 Assert.False((bool)after.Single(device => (string)device["id"] == former)["active"]);
                 Assert.Single(after, device => (string)device["type"] == "input" && (bool)device["active"]);
                 Assert.True((bool)JArray.Parse(File.ReadAllText(endpoints)).Single(device => (string)device["id"] == chosen)["default"]);
+
+                File.WriteAllText(endpoints, new JArray(JArray.Parse(shipped).Where(device => (string)device["flow"] == "Render")).ToString());
+                run.Expect("message", "audio_info", m => Devices(m).Count == 2);
             }
         }
         finally

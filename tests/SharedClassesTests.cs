@@ -45,6 +45,8 @@ public class SharedClassesTests
         Assert.Equal(("datetime", utc.Year, utc.Month, utc.Day, utc.Hour, utc.Minute, utc.Second, 0, 0),
             (time._type, time.year, time.month, time.day, time.hour, time.minute, time.second, time.microsecond, time.utcoffset));
 
+        Assert.InRange(DateTime.Now.AddSeconds(-90).ToNowInSeconds(), 90, 91);
+
         var birthday = DateTime.Today.AddYears(-30);
         Assert.Equal(30, birthday.AsAge());
         Assert.Equal(29, birthday.AddDays(1).AsAge());

@@ -65,10 +65,8 @@ public static class ImageUtils
         int height = 64;
         var file = FileForProcess.Path;
         var name = FileForProcess.Name;
-        // Replace swaps every occurrence of the file name in the full path, so a folder whose name
-        // contains the file name is renamed too; the PNG is written under that path whatever the
-        // source's extension.
-        var newfilename = file.Replace(name, "resized-" + name);
+        // The PNG is written beside the source whatever the source's extension.
+        var newfilename = Path.Combine(Path.GetDirectoryName(file), "resized-" + name);
         using (var fileStream = new FileStream(file, FileMode.Open, FileAccess.Read))
         {
             using (var srcImage = new Bitmap(fileStream))
@@ -117,9 +115,9 @@ public static class ImageUtils
                 } catch {
                     string txt = "Screen locked";
                     using (Font arialFont = new Font("Arial", 32, FontStyle.Bold, GraphicsUnit.Pixel))
+                    using (StringFormat format = new StringFormat())
                  {
                     Rectangle bounds = new Rectangle(0, 0, w, h);
-                    StringFormat format = new StringFormat();
                     format.Alignment = StringAlignment.Center;
                     format.LineAlignment = StringAlignment.Center;
                     g.DrawString(txt, arialFont, Brushes.Blue, bounds, format); // This is how I got it to draw into the middle
@@ -141,9 +139,9 @@ public static class ImageUtils
 
     public static void StopRecorder()
     {
-        // Safe to call when nothing was started, but calling twice disposes the same recorder
-        // twice.
+        // Safe to call when nothing was started, or again after a stop.
         recorder?.Dispose();
+        recorder = null;
     }
     
  }
@@ -313,9 +311,9 @@ public class Recorder : IDisposable
                 } catch {
                     string txt = "Screen locked";
                     using (Font arialFont = new Font("Arial", 32, FontStyle.Bold, GraphicsUnit.Pixel))
+                    using (StringFormat format = new StringFormat())
                  {
                     Rectangle bounds = new Rectangle(0, 0, (int)this.AviWidth, (int)this.AviHeight);
-                    StringFormat format = new StringFormat();
                     format.Alignment = StringAlignment.Center;
                     format.LineAlignment = StringAlignment.Center;
                     graphics.DrawString(txt, arialFont, Brushes.Blue, bounds, format); // This is how I got it to draw into the middle

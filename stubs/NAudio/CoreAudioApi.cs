@@ -58,6 +58,8 @@ namespace NAudio.CoreAudioApi
             }
         }
 
+        public bool HasDefaultAudioEndpoint(DataFlow dataFlow, Role role) => Load().Any(device => device.DataFlow == dataFlow && device.IsDefault);
+
         public MMDevice GetDefaultAudioEndpoint(DataFlow dataFlow, Role role) => Load().First(device => device.DataFlow == dataFlow && device.IsDefault);
 
         public MMDeviceCollection EnumerateAudioEndPoints(DataFlow dataFlow, DeviceState state) =>

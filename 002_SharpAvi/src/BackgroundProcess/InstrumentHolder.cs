@@ -56,14 +56,10 @@ namespace BackgroundProcess {
         }
 
         /// <summary>
-        /// Each event aborts the pending plan and schedules a new one, so processing starts only
-        /// after 600 ms pass with no events.
+        /// Each event of an existing file aborts the pending plan and schedules a new one, so
+        /// processing starts only after 600 ms pass with no such events.
         /// </summary>
         private void OnInstrumentFile(System.Reactive.EventPattern<FileSystemEventArgs> e) {
-
-            // Read into a local first because the processing callback can also replace delayTimer.
-            var previousRecord = delayTimer;
-            if (previousRecord != null) { previousRecord.Abort(); }
 
             var eventType = e.EventArgs.ChangeType;
             var eventPath = e.EventArgs.FullPath;
@@ -124,6 +120,10 @@ namespace BackgroundProcess {
                     }
                 }
 
+                // Read into a local first because the processing callback can also replace delayTimer.
+                var previousRecord = delayTimer;
+                if (previousRecord != null) { previousRecord.Abort(); }
+
                 //Attend async with plan:
                 this.delayTimer = ExecutionPlan.Delay(600, async () => {
                     try {
@@ -145,9 +145,7 @@ namespace BackgroundProcess {
                             if (await ProcessFileAndNotifyMainAppp(path)) {
                                 data.processed = true;
                             } else {
-                                // eventPath here is the path of the event that created this plan,
-                                // not the path that failed.
-                                trackError($"Failed process file from SLICED LIST. Path={eventPath}");
+                                trackError($"Failed process file from SLICED LIST. Path={path}");
                             }
                         }
                         // Skipped when an exception occurs, so processingStarted stays true after
@@ -293,11 +291,13 @@ namespace BackgroundProcess {
         }
 
         public void Dispose() {
-            // Events are switched off before the subscriptions are disposed. The watcher itself is
-            // only dropped, not disposed.
+            // Events are switched off before the subscriptions are disposed; a pending plan is
+            // aborted.
             watcher.EnableRaisingEvents = false;
             createDisposer.Dispose();
             updateDisposer.Dispose();
+            delayTimer?.Abort();
+            watcher.Dispose();
             watcher = null;
         }
     }

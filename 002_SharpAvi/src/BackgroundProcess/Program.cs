@@ -285,7 +285,7 @@ private static async Task<AppServiceConnectionStatus> ConnectToApp()
                 Console.WriteLine(string.Format("Process started: {0}", LastStartedProcessId));
                 started.Exited += (object s, EventArgs e) =>
                 {    
-                     if (processName.Equals(LastStartedProcess))
+                     if (processName.Equals(LastStartedProcess) && started.Id == LastStartedProcessId)
                      {                      
                         LastStartedProcessId = 0;
                         LastStartedProcess =null;
@@ -594,7 +594,7 @@ var affectedInstruments = appointmentWatchers.Where(holder => watcher == holder.
             {
                 try{
                 if (file.Name!="DEBUG_LOG.txt") {
-                  DeleteFile(file.FullName);
+                  DeleteFile(file.FullName).GetAwaiter().GetResult();
                   Console.ForegroundColor=ConsoleColor.DarkBlue;
                 Console.WriteLine("Deleted file: "+file.FullName);
                 }
@@ -611,7 +611,7 @@ var affectedInstruments = appointmentWatchers.Where(holder => watcher == holder.
 return true;
        }
 
-        private static async void DeleteFile(string path)
+        private static async Task DeleteFile(string path)
         {
         var file = await StorageFile.GetFileFromPathAsync(path);  
         await file.DeleteAsync(StorageDeleteOption.PermanentDelete);    

@@ -27,9 +27,9 @@ namespace FileOrchestrator {
             currentDevices.AddRange(outputs.Select(device => new AudioDevice { active = (defaultOutput.ID == device.ID), id = device.ID, name = device.FriendlyName, deviceType = "output"}).ToArray());
 
             //inputs
-            var defaultInput = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
+            var defaultInput = enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) ? enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) : null;
             MMDeviceCollection inputs = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
-            currentDevices.AddRange(inputs.Select(device => new AudioDevice { active = defaultInput.ID == device.ID, id = device.ID, name = device.FriendlyName, deviceType = "input" }).ToArray());
+            currentDevices.AddRange(inputs.Select(device => new AudioDevice { active = defaultInput?.ID == device.ID, id = device.ID, name = device.FriendlyName, deviceType = "input" }).ToArray());
 
             return new AudioDeviceInfo { currentDevices = currentDevices };
         }
@@ -51,11 +51,11 @@ namespace FileOrchestrator {
 
         public static void GetInputDevcesList() {
             MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
-            var defaultInput = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia);
+            var defaultInput = enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) ? enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) : null;
             MMDeviceCollection inputs = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
             Console.WriteLine($"Input devices: {inputs.ToList().Count()}");
             inputs.ToList().ForEach(device => {
-                var isCurrent = defaultInput.ID == device.ID;
+                var isCurrent = defaultInput?.ID == device.ID;
                 Console.WriteLine($"Device: {device.DeviceFriendlyName} {device.ID} {device.FriendlyName}  Current:{isCurrent}");
             });
         }

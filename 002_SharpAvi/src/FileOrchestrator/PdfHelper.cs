@@ -20,8 +20,9 @@ namespace FileOrchestrator {
                     pdfPage.Width = width;
                     pdfPage.Height = height;
 
-                    var graph = XGraphics.FromPdfPage(pdfPage);
-                    graph.DrawImage(image, 0, 0, width, height);
+                    using (var graph = XGraphics.FromPdfPage(pdfPage)) {
+                        graph.DrawImage(image, 0, 0, width, height);
+                    }
                 }
                 document.Save(pdfFileName);
             }
@@ -45,8 +46,9 @@ namespace FileOrchestrator {
                     pdfPage.Width = width;
                     pdfPage.Height = height;
 
-                    var graph = XGraphics.FromPdfPage(pdfPage);
-                    graph.DrawImage(image, 0, 0, width, height);
+                    using (var graph = XGraphics.FromPdfPage(pdfPage)) {
+                        graph.DrawImage(image, 0, 0, width, height);
+                    }
                 }
                 document.Save(pdfFileName);
             }

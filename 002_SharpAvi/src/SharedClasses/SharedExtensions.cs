@@ -212,9 +212,7 @@ namespace SharedClasses
         
         public static int ToNowInSeconds(this DateTime dateTime)
         {
-            // Seconds since year 1 of the calendar, not a span to now; this passes int range in
-            // the year 69.
-            return (int)(dateTime.Ticks / 10000 / 1000);
+            return (int)((DateTime.Now.Ticks - dateTime.Ticks) / 10000 / 1000);
         }
         public static string FirstCharToUpper(this string input) =>
         input switch
