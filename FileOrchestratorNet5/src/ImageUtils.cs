@@ -226,7 +226,7 @@ public class Recorder : IDisposable
    /// </summary>
    void RecordScreenV1()
    {
-        var timeStamp = TimeSpan.FromSeconds(1.0 / (double)writer.FramesPerSecond);
+        var frameInterval = TimeSpan.FromSeconds(1.0 / (double)writer.FramesPerSecond);
          var buffer = new byte[this.AviWidth*this.AviHeight*4];
          Task videoWriteTask = null;
          var timeTillWriting = TimeSpan.Zero;
@@ -240,7 +240,7 @@ public class Recorder : IDisposable
             
             videoWriteTask = videoStream.WriteFrameAsync(true, buffer, 0, buffer.Length);
 
-            timeTillWriting = writeTime + timeStamp - DateTime.Now;
+            timeTillWriting = writeTime + frameInterval - DateTime.Now;
             if (timeTillWriting < TimeSpan.Zero) {
                 timeTillWriting = TimeSpan.Zero;
             }

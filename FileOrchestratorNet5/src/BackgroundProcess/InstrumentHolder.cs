@@ -38,7 +38,7 @@ namespace BackgroundProcess {
             this.connection = connection;
             this.instrument = payload.instrument;
             // Entries are matched against the end of the path, so "*.*" is handled as a special
-            // case in ProcessFileAndNotifyMainAppp.
+            // case in ProcessFileAndNotifyMainApp.
             this.filter = payload.filter.Split('|');
             this.appointmentFolder = appointmentPath;
             this.watcher = new FileSystemWatcher {
@@ -121,8 +121,8 @@ namespace BackgroundProcess {
                 }
 
                 // Read into a local first because the processing callback can also replace delayTimer.
-                var previousRecord = delayTimer;
-                if (previousRecord != null) { previousRecord.Abort(); }
+                var previousPlan = delayTimer;
+                if (previousPlan != null) { previousPlan.Abort(); }
 
                 //Attend async with plan:
                 this.delayTimer = ExecutionPlan.Delay(600, async () => {
@@ -130,19 +130,19 @@ namespace BackgroundProcess {
                         processingStarted = true;
                         Console.ForegroundColor = ConsoleColor.Blue;
                         Console.WriteLine($"Queue completed. Start processing files");
-                        var unscheduledQuiry = new List<KeyValuePair<string, FileProcessingRecord>>();
+                        var unscheduledQuery = new List<KeyValuePair<string, FileProcessingRecord>>();
                         lock (processingLock) {
                             // Records are marked scheduled under the lock so a plan that starts
                             // later cannot pick up the same records.
-                            unscheduledQuiry = records.Where(r => r.Value.scheduled == false && r.Value.processed == false && (r.Value.createdSize > 0 || r.Value.updatedSize > 0)).ToList();
-                            foreach (var q in unscheduledQuiry) { q.Value.scheduled = true; }
+                            unscheduledQuery = records.Where(r => r.Value.scheduled == false && r.Value.processed == false && (r.Value.createdSize > 0 || r.Value.updatedSize > 0)).ToList();
+                            foreach (var q in unscheduledQuery) { q.Value.scheduled = true; }
                         }
                         //Can't use ForEach with async methods: https://stackoverflow.com/questions/11564506/nullreferenceexception-on-generic-action-thats-not-null
-                        foreach (var e in unscheduledQuiry) {
+                        foreach (var e in unscheduledQuery) {
                             var path = e.Key;
                             var data = e.Value;
                             //send to processing
-                            if (await ProcessFileAndNotifyMainAppp(path)) {
+                            if (await ProcessFileAndNotifyMainApp(path)) {
                                 data.processed = true;
                             } else {
                                 trackError($"Failed process file from SLICED LIST. Path={path}");
@@ -170,7 +170,7 @@ namespace BackgroundProcess {
         /// the caller marks it processed. Otherwise the main app is always notified, even when
         /// processing throws.
         /// </summary>
-        public async Task<bool> ProcessFileAndNotifyMainAppp(string path) {
+        public async Task<bool> ProcessFileAndNotifyMainApp(string path) {
             var allowToProcess = false;
             if (File.Exists(path)) {
                 filter.ToList().ForEach(el => {

@@ -401,7 +401,7 @@ private static async Task<AppServiceConnectionStatus> ConnectToApp()
                         saveTo = Path.ChangeExtension(saveTo,LastStartedProcess+Path.GetExtension(saveTo));
                     }
                 ImageUtils.SaveScreenshot(saveTo);                
-                await ProcessAndNotifyMainAppp("recorder", saveTo);                
+                await ProcessAndNotifyMainApp("recorder", saveTo);                
                 }
 
                 break;
@@ -519,12 +519,12 @@ var affectedInstruments = appointmentWatchers.Where(holder => watcher == holder.
             affectedInstruments.ForEach( async (holder) => {
                 await Task.Delay(500);
 
-                await ProcessAndNotifyMainAppp(holder.instrument, path);
+                await ProcessAndNotifyMainApp(holder.instrument, path);
 
             });
     }
 
-    private static async Task ProcessAndNotifyMainAppp(string instrument, string path)
+    private static async Task ProcessAndNotifyMainApp(string instrument, string path)
     {
         try
         {

@@ -37,7 +37,7 @@ namespace FileOrchestrator {
         /// <summary>
         /// Writes to the console only and returns nothing.
         /// </summary>
-        public static void GetOutputDevcesList() {
+        public static void GetOutputDevicesList() {
             MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
             var defaultOutput = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
             //For viewer and indication:
@@ -49,7 +49,7 @@ namespace FileOrchestrator {
             });
         }
 
-        public static void GetInputDevcesList() {
+        public static void GetInputDevicesList() {
             MMDeviceEnumerator enumerator = new MMDeviceEnumerator();
             var defaultInput = enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) ? enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Multimedia) : null;
             MMDeviceCollection inputs = enumerator.EnumerateAudioEndPoints(DataFlow.Capture, DeviceState.Active);
