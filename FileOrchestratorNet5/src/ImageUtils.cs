@@ -51,7 +51,7 @@ public static class ImageUtils
         }
         // Only heights are compared, so scale assumes the same factor on both axes; a zero logical
         // height would give an infinite or NaN scale.
-        scale = (float)PhysicalSize.Height / (float)LogicalSize.Height;
+        scale = (float)PhysicalSize.Height / LogicalSize.Height;
     }
 
 
@@ -90,8 +90,7 @@ public static class ImageUtils
             }
         }
 
-        StorageFile thumbnailFile = await StorageFile.GetFileFromPathAsync(newfilename);
-        return thumbnailFile;
+        return await StorageFile.GetFileFromPathAsync(newfilename);
     }   
 
     /// <summary>
@@ -104,13 +103,13 @@ public static class ImageUtils
         getScreenParams();
         int h = PhysicalSize.Height;
         int w = PhysicalSize.Width;
-        using (Bitmap bit = new Bitmap((int)w, (int)h))
+        using (Bitmap bit = new Bitmap(w, h))
         {
-            using(Graphics g = Graphics.FromImage(bit as Image))
+            using(Graphics g = Graphics.FromImage(bit))
                 {
                     try {
                     // SourceCopy alone: CopyFromScreen refuses SourceCopy | CaptureBlt, which is not one of its values.
-                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size((int)w, (int)h), CopyPixelOperation.SourceCopy);
+                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size(w, h), CopyPixelOperation.SourceCopy);
                     g.Flush();
                 } catch {
                     string txt = "Screen locked";
@@ -294,13 +293,13 @@ public class Recorder : IDisposable
    public void GetScreenBuffer(byte[] Buffer)
    {
         using (var bitmap = new Bitmap(this.AviWidth, this.AviHeight))
-        using (var graphics = Graphics.FromImage(bitmap as Image))
-        using (Bitmap bit = new Bitmap((int)this.Width, (int)this.Height))
+        using (var graphics = Graphics.FromImage(bitmap))
+        using (Bitmap bit = new Bitmap(this.Width, this.Height))
         {
-            using(Graphics g = Graphics.FromImage(bit as Image))
+            using(Graphics g = Graphics.FromImage(bit))
                 {
                     try {
-                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size((int)this.Width, (int)this.Height), CopyPixelOperation.SourceCopy);
+                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size(this.Width, this.Height), CopyPixelOperation.SourceCopy);
                     g.Flush();
                     graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                     // Nearest neighbour is fine here because sizes match and the draw is a
@@ -313,7 +312,7 @@ public class Recorder : IDisposable
                     using (Font arialFont = new Font("Arial", 32, FontStyle.Bold, GraphicsUnit.Pixel))
                     using (StringFormat format = new StringFormat())
                  {
-                    Rectangle bounds = new Rectangle(0, 0, (int)this.AviWidth, (int)this.AviHeight);
+                    Rectangle bounds = new Rectangle(0, 0, this.AviWidth, this.AviHeight);
                     format.Alignment = StringAlignment.Center;
                     format.LineAlignment = StringAlignment.Center;
                     graphics.DrawString(txt, arialFont, Brushes.Blue, bounds, format); // This is how I got it to draw into the middle
@@ -328,21 +327,19 @@ public class Recorder : IDisposable
             // Copies Buffer.Length bytes straight from Scan0, assuming the stride equals width
             // times 4, which holds for 32bpp rows.
             Marshal.Copy(bitmapdata.Scan0, Buffer, 0, Buffer.Length);
-            bitmap
-
-               .UnlockBits(bitmapdata);
+            bitmap.UnlockBits(bitmapdata);
         }
    }
 
    public void GetScreenBuffer2(byte[] Buffer)
    {
         using (var bitmap = new Bitmap(this.AviWidth, this.AviHeight))
-        using (var graphics = Graphics.FromImage(bitmap as Image))
-        using (Bitmap bit = new Bitmap((int)this.Width, (int)this.Height))
+        using (var graphics = Graphics.FromImage(bitmap))
+        using (Bitmap bit = new Bitmap(this.Width, this.Height))
         {
-            using(Graphics g = Graphics.FromImage(bit as Image))
+            using(Graphics g = Graphics.FromImage(bit))
                 {
-                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size((int)this.Width, (int)this.Height), CopyPixelOperation.SourceCopy);
+                    g.CopyFromScreen(Point.Empty, Point.Empty, new Size(this.Width, this.Height), CopyPixelOperation.SourceCopy);
                     g.Flush();
                     graphics.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
                     graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.NearestNeighbor;
@@ -382,7 +379,6 @@ public class Recorder : IDisposable
     public static byte[] converterDemo(Image x)
     {
         ImageConverter _imageConverter = new ImageConverter();
-        byte[] xByte = (byte[])_imageConverter.ConvertTo(x, typeof(byte[]));
-        return xByte;
+        return (byte[])_imageConverter.ConvertTo(x, typeof(byte[]));
     }
 }

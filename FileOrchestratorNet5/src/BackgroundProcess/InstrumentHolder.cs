@@ -71,7 +71,7 @@ namespace BackgroundProcess {
                 return;
             }
 
-            Console.ForegroundColor = eventType switch { var type when type == WatcherChangeTypes.Created => ConsoleColor.Green, _ => ConsoleColor.Yellow };
+            Console.ForegroundColor = eventType == WatcherChangeTypes.Created ? ConsoleColor.Green : ConsoleColor.Yellow;
             Console.WriteLine($"Instrument event: {eventType} Path: {eventPath}");
 
             long fileSize = 0;
@@ -184,8 +184,7 @@ namespace BackgroundProcess {
                 FileRecord data = new FileRecord { sourcePath = path };
 
                 try {
-                    StorageFile file;
-                    file = await StorageFile.GetFileFromPathAsync(path).AsTask<StorageFile>();
+                    StorageFile file = await StorageFile.GetFileFromPathAsync(path);
                     data.needCopyFromSource = file.IsLocalFile() == false;
 
                     bool isImageSource = file.IsImage();
@@ -218,7 +217,6 @@ namespace BackgroundProcess {
                         } catch (Exception ex) {
                             trackError($@"Error on delete source file {data.sourcePath}, exception={ex}");
                         }
-                        sourceFileName = null; newFileName = null;
                     }
 
                     // Points at the copy in the appointment folder when a copy was made, otherwise
@@ -250,7 +248,6 @@ namespace BackgroundProcess {
                     }
 
                     data.success = true;
-                    file = null;
                 }
                 catch (Exception ex) {
                     Analytics.TrackEvent($"Error on ProcessAndNotifyMainApp: {ex.Message}, instrument: {instrument}, path: {path}");

@@ -50,7 +50,6 @@ static void Main(string[] args)
 private static async void ThreadProc(object unused)
 {
     Microsoft.Win32.SystemEvents.PowerModeChanged += OnPowerChange;
-    Guid ConnectionToken = Guid.NewGuid();
 
     connection = new AppServiceConnection();
     connection.AppServiceName = "CommunicationService";
@@ -258,8 +257,7 @@ private static async Task<AppServiceConnectionStatus> ConnectToApp()
                      Console.WriteLine("Kill Process: pid: {0} name: {1}", toKill.Id, toKill.ProcessName);                    
                      toKill.Kill();  
                      toKill.WaitForExit(2000);
-                     bool exited = toKill.HasExited;
-                     Console.WriteLine("Process exited", exited);
+                     Console.WriteLine("Process exited", toKill.HasExited);
                      }
                      catch(Exception e)
                      {
@@ -479,7 +477,7 @@ private static async Task<AppServiceConnectionStatus> ConnectToApp()
 
           var holder=  new WatcherHolder(watcher, instrument, disposer);
           appointmentWatchers.Add(holder);
-            }catch (Exception e)
+            }catch (Exception)
             {
                 Console.ForegroundColor = ConsoleColor.Red;
                 Console.WriteLine(String.Format("Watch path '{0}' for '{1}' not exists", path, filter));
@@ -513,8 +511,6 @@ private static async Task<AppServiceConnectionStatus> ConnectToApp()
             Console.WriteLine(String.Format("onRX File: {0} {1}", e.EventArgs.FullPath, e.EventArgs.ChangeType));
             FileSystemWatcher watcher = e.Sender as FileSystemWatcher;
             string path = e.EventArgs.FullPath;
-            string name = e.EventArgs.Name;
-var parentDir = path.Replace(name, "");
 var affectedInstruments = appointmentWatchers.Where(holder => watcher == holder.watcher).ToList();
             affectedInstruments.ForEach( async (holder) => {
                 await Task.Delay(500);
@@ -559,7 +555,6 @@ var affectedInstruments = appointmentWatchers.Where(holder => watcher == holder.
                     StorageFile file = await StorageFile.GetFileFromPathAsync(pdfPath);
                     message.Add("process_file", file.Path);
                     message.Add("process_file_thumb", thumbFile.Path);
-                    thumbFile = null;
                 }else
                 {
                     Console.WriteLine("process_file "+whichFile.Path);                    
@@ -568,8 +563,6 @@ var affectedInstruments = appointmentWatchers.Where(holder => watcher == holder.
                    
                 
                 await connection.SendMessageAsync(message);
-                whichFile =null;
-                appointmentFolder = null;
 
         }catch(Exception e)
         {

@@ -118,8 +118,8 @@ namespace SharedClasses
                 string folder = System.IO.Path.GetDirectoryName(filePath);
                 string file = System.IO.Path.GetFileName(filePath);
 
-                var folderX1 = StorageFolder.GetFolderFromPathAsync(folder).AsTask().GetAwaiter().GetResult();
-                var fileX1 = folderX1.GetFileAsync(file).AsTask().GetAwaiter().GetResult();
+                var storageFolder = StorageFolder.GetFolderFromPathAsync(folder).AsTask().GetAwaiter().GetResult();
+                storageFolder.GetFileAsync(file).AsTask().GetAwaiter().GetResult();
                 return true;
             }
             catch
@@ -132,7 +132,7 @@ namespace SharedClasses
         {
             try
             {
-                var folderX1 = StorageFolder.GetFolderFromPathAsync(filePath).AsTask().GetAwaiter().GetResult();
+                StorageFolder.GetFolderFromPathAsync(filePath).AsTask().GetAwaiter().GetResult();
                 return true;
             }
             catch
